@@ -5,6 +5,8 @@ using BepInEx;
 
 namespace RentaLia
 {
+  internal enum PlayerAction { Kick, LobbyBan, PermanentBan }
+
   /// <summary>Typed removal request captured when the host selects a player.</summary>
   internal sealed class PlayerActionRequest
   {
