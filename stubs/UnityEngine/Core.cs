@@ -34,6 +34,7 @@ namespace UnityEngine
         public Component AddComponent(Type type) { var c = (Component)Activator.CreateInstance(type, true); c.gameObject = this; components.Add(c); return c; }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && c);
+        public T GetComponent<T>() where T : Component => (T)GetComponent(typeof(T));
     }
 
     public class Component : Object
@@ -42,7 +43,7 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public Transform transform => gameObject.transform;
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T GetComponent<T>() where T : Component => (T)GetComponent(typeof(T));
+        public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
     }
 
     public sealed class Transform : Component { public Vector3 position; }
