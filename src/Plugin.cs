@@ -230,7 +230,7 @@ public sealed class Plugin : BaseUnityPlugin
     private GUIStyle uiText, uiSmall, uiTitle, uiMetric, uiButton, uiInput, uiWindow, uiRoster, uiCredit;
     private Texture2D accentTexture;
     private Vector2 playerScroll, activityScroll;
-    private enum MonitorTab { Monitor, Valuables, Activity }
+    private enum MonitorTab { Monitor, Valuables, Holds, History, Activity }
     private MonitorTab uiTab;
     private bool cursorCaptured, previousCursorVisible;
     private CursorLockMode previousLock;
@@ -361,8 +361,8 @@ public sealed class Plugin : BaseUnityPlugin
         string knownName; string title = selected > 0 ? (known.TryGetValue(selected, out knownName) ? knownName : "Actor " + selected) : "All players";
         Text(new Rect(166,94,242,19), title, uiRoster);
         if (selected > 0 && Button(new Rect(416,91,136,22), "Player options", playerOptions)) { if (playerOptions) CancelPlayerActions(); else OpenPlayerOptions(selected); }
-        string[] tabs = { "Monitor", "Valuables", "Activity" };
-        for (int t = 0; t < tabs.Length; t++) { var tab = (MonitorTab)t; if (Button(new Rect(166 + t*132, 117, 122, 23), tabs[t], uiTab == tab)) { CancelPlayerActions(); uiTab = tab; activityScroll = Vector2.zero; } }
+        string[] tabs = { "Monitor", "Valuables", "Holds", "History", "Activity" };
+        for (int t = 0; t < tabs.Length; t++) { var tab = (MonitorTab)t; if (Button(new Rect(166 + t*78, 117, 74, 23), tabs[t], uiTab == tab)) { CancelPlayerActions(); uiTab = tab; activityScroll = Vector2.zero; } }
         if (playerOptions) DrawPlayerOptions(title); else DrawContent(new Rect(166,146,386,216));
         Fill(new Rect(8,369,544,1), new Color(.18f,.22f,.3f));
         Text(new Rect(8,375,440,14), !monitoringEnabled.Value ? "Disabled" : !ready ? "Unavailable" : active ? "Monitoring" : "Waiting for game", uiSmall);
@@ -379,10 +379,14 @@ public sealed class Plugin : BaseUnityPlugin
         if (uiTab == MonitorTab.Activity) height = Math.Max(area.height, 56 + entries.Sum(e => ActivityRowHeight(e, w) + 8));
         else if (uiTab == MonitorTab.Monitor) height = 335 + strikes.Length * 71;
         else if (uiTab == MonitorTab.Valuables) { int count = selected <= 0 ? model.Valuables.Players.Count() : model.Valuables.Player(selected)?.Items.Count ?? 0; height = 270 + count * 64; }
+        else if (uiTab == MonitorTab.Holds) height = 55 + holds.Active.Concat(holds.Recent).Count(h => selected == 0 || h.Actor == selected) * 86;
+        else if (uiTab == MonitorTab.History) height = HistoryHeight();
         else height = area.height;
         activityScroll = GUI.BeginScrollView(area, activityScroll, new Rect(0,0,area.width-22,height));
         if (uiTab == MonitorTab.Monitor) DrawLiveMonitor(w, entries, strikes);
         else if (uiTab == MonitorTab.Valuables) DrawValuables(w);
+        else if (uiTab == MonitorTab.Holds) DrawHolds(w);
+        else if (uiTab == MonitorTab.History) DrawHistory(w);
         else if (uiTab == MonitorTab.Activity) {
             TintText(new Rect(16,12,w,22), "RECENT DAMAGE", Blue);
             float y = 46;
