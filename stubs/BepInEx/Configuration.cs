@@ -51,7 +51,6 @@ namespace BepInEx.Configuration
         private readonly string path;
         private readonly Dictionary<string, string> stored = new Dictionary<string, string>();
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-        public string ConfigFilePath => path;
         public ConfigFile(string configPath, bool saveOnInit)
         {
             path = configPath; string section = "";

@@ -47,8 +47,7 @@ namespace UnityEngine
     }
 
     public sealed class Transform : Component { public Vector3 position; }
-    public class Behaviour : Component { }
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public static class Time { public static float unscaledTime { get; set; } }
     public static class Screen { public static int width { get; set; } = 1920; public static int height { get; set; } = 1080; }
