@@ -1,6 +1,7 @@
 // The console host: plays the game process for the plugins. It loads them as BepInEx's chainloader does, runs Unity's player loop (Update, LateUpdate, OnGUI) on a simulated clock, and drives a game session from typed commands.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -90,7 +91,7 @@ namespace Host
             {
                 switch (command)
                 {
-                    case "wait": for (int i = (int)Math.Round(float.Parse(rest) / FrameSeconds); i > 0; i--) Frame(); return;
+                    case "wait": for (int i = (int)Math.Round(float.Parse(rest, CultureInfo.InvariantCulture) / FrameSeconds); i > 0; i--) Frame(); return;
                     case "screen": Print(); return;
                     case "quit": Dispose(); return;
                     case "help": output.WriteLine(Help); return;

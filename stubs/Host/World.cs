@@ -1,6 +1,7 @@
 // The game session the console host plays: the room and its players, scenes, valuables and enemies, and the RPCs that Photon would dispatch (called by reflection, so Harmony's patches run). Methods take only plain types, so the host can run without loading the game's types.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Photon.Pun;
 using Photon.Realtime;
@@ -22,7 +23,7 @@ namespace Host
             {
                 case "host": { var room = new Room(a.FirstOrDefault() ?? "Room"); PhotonNetwork.JoinRoom(room); var me = Spawn(room.AddPlayer("Host", true), "76561190000000001"); return "Hosting room " + room.Name + " as " + me.NickName + " [" + me.ActorNumber + "]"; }
                 case "client": { var room = new Room(a.FirstOrDefault() ?? "Room"); PhotonNetwork.JoinRoom(room); Spawn(room.AddPlayer("RoomHost"), "76561190000000002"); var me = Spawn(room.AddPlayer("You", true), "76561190000000003"); return "Joined room " + room.Name + " as " + me.NickName + " [" + me.ActorNumber + "]"; }
-                case "disconnect": PhotonNetwork.LeaveRoom(); return "Left the room";
+                case "disconnect": PhotonNetwork.LeaveRoom(); Clear(); SceneManager.LoadScene("Main Menu"); return "Left the room";
                 case "join": { var p = Spawn(Room().AddPlayer(a[0]), a[1]); return p.NickName + " joined as actor " + p.ActorNumber; }
                 case "leave": { var p = Player(a[0]); PhotonNetwork.Leave(p); return p.NickName + " left"; }
                 case "level": Load("Level - " + (a.FirstOrDefault() ?? "Arctic")); return "Loaded " + SceneManager.GetActiveScene().name;
@@ -30,16 +31,16 @@ namespace Host
                 case "valuable":
                     {
                         var go = Keep(new GameObject(a[0] + "(Clone)")); go.AddComponent<PhysGrabObject>(); go.AddComponent<PhysGrabObjectImpactDetector>();
-                        go.AddComponent<ValuableObject>().dollarValueCurrent = float.Parse(a[1]); valuables[a[0]] = go; return a[0] + " placed, worth $" + a[1];
+                        go.AddComponent<ValuableObject>().dollarValueCurrent = float.Parse(a[1], CultureInfo.InvariantCulture); valuables[a[0]] = go; return a[0] + " placed, worth $" + a[1];
                     }
-                case "enemy": { var go = Keep(new GameObject("Enemy")); go.AddComponent<Enemy>(); go.transform.position = new Vector3(float.Parse(a[0]), a.Length > 1 ? float.Parse(a[1]) : 0, a.Length > 2 ? float.Parse(a[2]) : 0); return "Enemy at " + string.Join(" ", a); }
+                case "enemy": { var go = Keep(new GameObject("Enemy")); go.AddComponent<Enemy>(); go.transform.position = new Vector3(float.Parse(a[0], CultureInfo.InvariantCulture), a.Length > 1 ? float.Parse(a[1], CultureInfo.InvariantCulture) : 0, a.Length > 2 ? float.Parse(a[2], CultureInfo.InvariantCulture) : 0); return "Enemy at " + string.Join(" ", a); }
                 case "grab": Rpc(Valuable(a[1]).GetComponent<PhysGrabObject>(), "GrabPlayerAddRPC", View(a[0]), Master()); return a[0] + " grabs " + a[1];
                 case "drop": Rpc(Valuable(a[1]).GetComponent<PhysGrabObject>(), "GrabPlayerRemoveRPC", View(a[0]), Master()); return a[0] + " drops " + a[1];
                 case "hit":
                     {
                         var go = Valuable(a[0]); var detector = go.GetComponent<PhysGrabObjectImpactDetector>(); int from = Array.FindIndex(a, w => w == "from");
                         detector.valueLocked = a.Contains("unapplied");
-                        try { Rpc(detector, "BreakRPC", float.Parse(a[1]), go.transform.position, 1, true, from > 0 ? new PhotonMessageInfo(Player(a[from + 1])) : Master()); } finally { detector.valueLocked = false; }
+                        try { Rpc(detector, "BreakRPC", float.Parse(a[1], CultureInfo.InvariantCulture), go.transform.position, 1, true, from > 0 ? new PhotonMessageInfo(Player(a[from + 1])) : Master()); } finally { detector.valueLocked = false; }
                         return a[0] + " is now worth $" + go.GetComponent<ValuableObject>().dollarValueCurrent + (go.GetComponent<PhysGrabObject>().dead ? " (destroyed)" : "");
                     }
                 case "phase": GameDirector.instance.currentState = (GameDirector.gameState)Enum.Parse(typeof(GameDirector.gameState), a[0], true); return "Round phase " + GameDirector.instance.currentState;

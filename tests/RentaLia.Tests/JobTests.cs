@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -85,6 +86,9 @@ public class JobTests
         Assert.Contains("Unassigned verified loss: $500", all); Assert.Contains("Alice [2] / -$500", all); Assert.Contains("$1,000", all);
         var bob = s.Run("click Bob", "click Close options", "screen");
         Assert.Contains("Tentative release loss: $200", bob); Assert.Contains("No damage recorded.", bob);
+        Assert.Contains("Unattributed / $100", s.Run("grab Bob Clock", "leave Bob", "hit Clock 100", "click All players", "click Activity", "screen"));
+        var culture = CultureInfo.CurrentCulture; CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { Assert.Contains("Cup is now worth $10" + Environment.NewLine, s.Run("valuable Cup 10.5", "hit Cup 0.5")); } finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
@@ -158,6 +162,7 @@ public class JobTests
         var report = File.ReadAllText(path);
         Assert.Contains("ROUND 1 / FINAL DAMAGE REVIEW", report); Assert.Contains("Round-end snapshot / Native round phase: Result", report);
         Assert.Contains("Alice [actor 2]", report); Assert.Contains("Vase [", report);
+        Assert.DoesNotContain("Round report saved", s.Run("disconnect", "host B", "level"));
     }
 
     [Fact]
@@ -169,6 +174,8 @@ public class JobTests
         s.Level();
         Assert.Contains("S1 $300 / --", s.Run("press F9", "screen"));
         Assert.Contains("ReleaseSeconds = 5\n", File.ReadAllText(Path.Combine(s.Config, "selvolor.repo.hostmonitor.cfg")));
+        File.WriteAllText(Path.Combine(s.Config, "selvolor.repo.hostmonitor.cfg"), "[Display]\nToggleKey = NoSuchKey\n");
+        Assert.Contains("SESSION TELEMETRY", s.Level().Run("press F8", "screen"));
     }
 
     [Fact]
