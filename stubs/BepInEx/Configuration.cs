@@ -69,7 +69,7 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description ?? new ConfigDescription(""));
             entries.Add(entry); string raw;
-            try { if (stored.TryGetValue(section + "\n" + key, out raw)) { entry.Value = (T)Read(raw, typeof(T)); return entry; } } catch (FormatException) { }
+            try { if (stored.TryGetValue(section + "\n" + key, out raw)) { entry.Value = (T)Read(raw, typeof(T)); return entry; } } catch (Exception ex) when (ex is FormatException || ex is ArgumentException) { }
             Save(); return entry;
         }
         internal static string Write(object v) => v is bool b ? (b ? "true" : "false") : Convert.ToString(v, CultureInfo.InvariantCulture);
