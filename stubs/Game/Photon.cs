@@ -48,7 +48,7 @@ namespace Photon.Pun
         public static void LeaveRoom() { if (CurrentRoom != null) foreach (var p in CurrentRoom.players.ToArray()) Leave(p); CurrentRoom = null; }
         /// <summary>The master client disconnects a player: the player leaves the room and its views go with it.</summary>
         public static bool CloseConnection(Player player) { if (!IsMasterClient || player == null || player.IsLocal) return false; Leave(player); return true; }
-        /// <summary>A player leaves: its views go with it, and what it held loses its grabber, as the game lets go of a departed player's grabs.</summary>
+        /// <summary>A player leaves: its views go with it, and the game lets go of what it held.</summary>
         public static void Leave(Player player)
         {
             CurrentRoom.players.Remove(player);
