@@ -671,8 +671,8 @@ public sealed class Plugin : BaseUnityPlugin
         SaveHistory(false);
         TickPlayerActions();
         try {
-            int currentScene=(int)SceneManager.GetActiveScene().handle; bool rejoined=RuntimeApi.InRoom(); isHost=RuntimeApi.Host(); string currentSession=RuntimeApi.SessionKey();
-            bool canObserve=ObservationPolicy.Allows(ready,monitoringEnabled.Value,rejoined,rejoined&&ready&&RuntimeApi.Level(),isHost,allowClientObservation.Value);
+            int currentScene=(int)SceneManager.GetActiveScene().handle; bool inRoom=RuntimeApi.InRoom(); isHost=RuntimeApi.Host(); string currentSession=RuntimeApi.SessionKey();
+            bool canObserve=ObservationPolicy.Allows(ready,monitoringEnabled.Value,inRoom,inRoom&&ready&&RuntimeApi.Level(),isHost,allowClientObservation.Value);
             // Polls for the end of the round before any reset below. A round that reached its
             // result phase is then saved as complete, not closed as incomplete by ResetData.
             if(currentScene==scene && currentSession==sessionKey) PollRoundEnd();
@@ -683,7 +683,7 @@ public sealed class Plugin : BaseUnityPlugin
             // Runs after a possible reset, so the new scene can open a journal. BeginRoundReview
             // refuses a scene and session whose round has already ended.
             BeginRoundReview(scene,sessionKey); PollRoundEnd();
-            status=!ready?status:!monitoringEnabled.Value?"Monitor disabled":active?(isHost?"Observing as host (local alerts)":"Observing as nonhost (local alerts; partial coverage)"):!rejoined?"Inactive: join a game to observe":(!isHost && !allowClientObservation.Value)?"Client observation disabled in config":"Waiting for a playable level";
+            status=!ready?status:!monitoringEnabled.Value?"Monitor disabled":active?(isHost?"Observing as host (local alerts)":"Observing as nonhost (local alerts; partial coverage)"):!inRoom?"Inactive: join a game to observe":(!isHost && !allowClientObservation.Value)?"Client observation disabled in config":"Waiting for a playable level";
             // The second-strike threshold is raised to at least the first. With FirstStrike 1000
             // and SecondStrike 500, both strikes use 1000.
             model.FirstStrikeLoss=firstStrikeLoss.Value; model.SecondStrikeLoss=Math.Max(firstStrikeLoss.Value,secondStrikeLoss.Value);
@@ -693,7 +693,7 @@ public sealed class Plugin : BaseUnityPlugin
             // Same clamp as for strikes. The review threshold is never below the watch threshold.
             model.WatchLoss=watchLoss.Value; model.ReviewLoss=Math.Max(watchLoss.Value,reviewLoss.Value);
             // Outside a room an empty roster is accurate, so it counts as fresh.
-            if(!rejoined){ roster.Clear(); rosterFresh=true; lastRosterUpdate=Time.unscaledTime; return; }
+            if(!inRoom){ roster.Clear(); rosterFresh=true; lastRosterUpdate=Time.unscaledTime; return; }
             // Roster and identity work runs at most once per second. Setting nextRoster to 0
             // forces the next frame to run it.
             if(Time.unscaledTime<nextRoster)return; nextRoster=Time.unscaledTime+1;
