@@ -39,7 +39,7 @@ public sealed class Plugin : BaseUnityPlugin
     private bool isHost;
     private ConfigEntry<float> attribution, enemyRadius, watchLoss, reviewLoss, firstStrikeLoss, secondStrikeLoss;
     private bool open, active, ready;
-    private int lostIndex, loseIndex, damageInfoIndex;
+    private int valueLostIndex, loseValueIndex, damageInfoIndex;
     private float nextRoster, toastUntil, lastRosterUpdate = -1f;
     private int selected, toastActor, endedRoundScene = -1;
     private int scene = -1;
@@ -640,7 +640,7 @@ public sealed class Plugin : BaseUnityPlugin
             // Parameter positions are found by name and by the PhotonMessageInfo type rather than
             // by fixed index, so reordered parameters still map correctly. The hooks index __args
             // with these three fields.
-            var method=methods[0]; var parameters=method.GetParameters(); lostIndex=Array.FindIndex(parameters,p=>p.Name=="valueLost"); loseIndex=Array.FindIndex(parameters,p=>p.Name=="_loseValue"); damageInfoIndex=Array.FindIndex(parameters,p=>p.ParameterType.FullName=="Photon.Pun.PhotonMessageInfo");
+            var method=methods[0]; var parameters=method.GetParameters(); valueLostIndex=Array.FindIndex(parameters,p=>p.Name=="valueLost"); loseValueIndex=Array.FindIndex(parameters,p=>p.Name=="_loseValue"); damageInfoIndex=Array.FindIndex(parameters,p=>p.ParameterType.FullName=="Photon.Pun.PhotonMessageInfo");
             // GrabAdded and GrabRemoved read sender metadata from the last argument, so both grab
             // RPCs must end with PhotonMessageInfo. Otherwise nothing is patched.
             if(damageInfoIndex<0 || added.GetParameters().Last().ParameterType.FullName!="Photon.Pun.PhotonMessageInfo" || removed.GetParameters().Last().ParameterType.FullName!="Photon.Pun.PhotonMessageInfo") throw new MissingMethodException("Expected current RPC sender metadata signatures");
@@ -742,7 +742,7 @@ public sealed class Plugin : BaseUnityPlugin
         __state=null; if (instance==null||!instance.CanObserve())return;
         // Indices come from Awake. A nonhost sees native sender rejection only as a status line,
         // not as an incident.
-        try { if(!RuntimeApi.AcceptedMasterRpc(__args[instance.damageInfoIndex])) { instance.detail="Ignored damage RPC rejected by native sender validation"; return; } if(!(bool)__args[instance.loseIndex])return; double reported=Convert.ToDouble(__args[instance.lostIndex]); if(!BehaviorModel.Finite(reported)||reported<=0)return; Component value=RuntimeApi.Get(__instance,"ValuableObject"); if(!value)return;
+        try { if(!RuntimeApi.AcceptedMasterRpc(__args[instance.damageInfoIndex])) { instance.detail="Ignored damage RPC rejected by native sender validation"; return; } if(!(bool)__args[instance.loseValueIndex])return; double reported=Convert.ToDouble(__args[instance.valueLostIndex]); if(!BehaviorModel.Finite(reported)||reported<=0)return; Component value=RuntimeApi.Get(__instance,"ValuableObject"); if(!value)return;
             var state=new DamageState{ Value=value, Item=value.GetInstanceID(), ItemName=BehaviorModel.Clean(value.name.Replace("(Clone)","").Trim()), Reported=reported, Before=Convert.ToDouble(RuntimeApi.Read(value,"dollarValueCurrent")), Reason="Environment / unknown handler"};
             // An object already dead before the hit is skipped entirely.
             Component physical=RuntimeApi.Get(value,"PhysGrabObject"); if(!physical || (bool)RuntimeApi.Read(physical,"dead"))return; state.Physical=physical;
