@@ -37,7 +37,7 @@ public sealed class Plugin : BaseUnityPlugin
     private ConfigEntry<KeyboardShortcut> toggle;
     private ConfigEntry<bool> monitoringEnabled, recordHistory, allowClientObservation;
     private bool isHost;
-    private ConfigEntry<float> attribution, enemyRadius, watchLoss, reviewLoss, firstStrikeLoss, secondStrikeLoss;
+    private ConfigEntry<float> releaseSeconds, enemyRadius, watchLoss, reviewLoss, firstStrikeLoss, secondStrikeLoss;
     private bool open, active, ready;
     private int valueLostIndex, loseValueIndex, damageInfoIndex;
     private float nextRoster, toastUntil, lastRosterUpdate = -1f;
@@ -616,7 +616,7 @@ public sealed class Plugin : BaseUnityPlugin
         allowClientObservation = Config.Bind("General","AllowClientObservation",true,"Enable local observation as a nonhost. Other players do not need this plugin; client coverage may be incomplete.");
         toggle = Config.Bind("Display","ToggleKey",new KeyboardShortcut(KeyCode.F8),"Open monitor panel.");
         // Range 0.1 to 5 seconds, and also the window for dropping stale releases.
-        attribution = Config.Bind("Tracking","ReleaseSeconds",2f,new ConfigDescription("Recent-release evidence only; never contributes to warnings.",new AcceptableValueRange<float>(.1f,5f)));
+        releaseSeconds = Config.Bind("Tracking","ReleaseSeconds",2f,new ConfigDescription("Recent-release evidence only; never contributes to warnings.",new AcceptableValueRange<float>(.1f,5f)));
         enemyRadius = Config.Bind("Tracking","EnemyContextRadius",12f,new ConfigDescription("Exclude losses from pattern warnings when a loaded enemy is this close.",new AcceptableValueRange<float>(1,50)));
         watchLoss = Config.Bind("Patterns","WatchLoss",1000f,new ConfigDescription("Minimum loss in five minutes, plus three episodes across two objects.",new AcceptableValueRange<float>(1,1000000)));
         reviewLoss = Config.Bind("Patterns","ReviewLoss",4000f,new ConfigDescription("Minimum loss in five minutes, plus five episodes across three objects.",new AcceptableValueRange<float>(1,1000000)));
@@ -707,7 +707,7 @@ public sealed class Plugin : BaseUnityPlugin
             if(!active)return;
             // Release records older than ReleaseSeconds can no longer attribute damage, so they
             // are dropped.
-            foreach(int stale in releases.Where(p=>Time.unscaledTime-p.Value.At>attribution.Value).Select(p=>p.Key).ToArray())releases.Remove(stale);
+            foreach(int stale in releases.Where(p=>Time.unscaledTime-p.Value.At>releaseSeconds.Value).Select(p=>p.Key).ToArray())releases.Remove(stale);
             foreach(var player in roster) {
                 // A notice is sent only when a player with at least one strike climbs to a higher
                 // band than the one stored last pass. A steady or falling band stays silent.
@@ -749,7 +749,7 @@ public sealed class Plugin : BaseUnityPlugin
             var holders=RuntimeApi.Grabbers(physical);
             if(holders.Count==1){ object avatar=RuntimeApi.Read(holders[0],"playerAvatar"); state.Actor=RuntimeApi.Actor(avatar); state.Name=RuntimeApi.Name(avatar); instance.BindAvatarIdentity(avatar); state.DirectHolder=state.Actor>0; state.Eligible=state.DirectHolder; state.Reason="Loss while sole holder (cause unproven)"; }
             else if(holders.Count>1) state.Reason="Shared carry: no individual attribution";
-            else { Release recent; if(instance.releases.TryGetValue(state.Item,out recent) && Time.unscaledTime-recent.At<=instance.attribution.Value && !recent.Shared){ state.Actor=recent.Actor; state.Name=recent.Name; state.Reason="Recent release: tentative handler; excluded from warnings"; } }
+            else { Release recent; if(instance.releases.TryGetValue(state.Item,out recent) && Time.unscaledTime-recent.At<=instance.releaseSeconds.Value && !recent.Shared){ state.Actor=recent.Actor; state.Name=recent.Name; state.Reason="Recent release: tentative handler; excluded from warnings"; } }
             // Eligibility is withdrawn when an enemy is within EnemyContextRadius, or when that
             // check throws. An unknown enemy context never counts toward strikes.
             if(state.Eligible) try { if(RuntimeApi.EnemyNearby(value.transform.position,instance.enemyRadius.Value)) { state.Eligible=false; state.Reason+="; nearby enemy, excluded from warnings"; } } catch(Exception ex){ state.Eligible=false; state.Reason+="; enemy context unavailable, excluded"; instance.Error(ex); }
