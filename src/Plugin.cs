@@ -464,7 +464,7 @@ public sealed class Plugin : BaseUnityPlugin
             Text(new Rect(16,122,w,43), (player != null ? player.Hits : 0) + " damage events / " + (player != null ? player.Items.Count : 0) + " damaged objects. Tentative release loss: $" + (player != null ? player.TentativeLoss : 0d).ToString("N0"), uiSmall);
             Text(new Rect(16,160,w,42), player == null || player.Hits == 0 ? "No damage recorded." : "Latest: -$" + player.LastLoss.ToString("N0") + " / " + player.LastItem + " / " + Math.Max(0d, Time.unscaledTime - player.LastAt).ToString("F0") + "s ago");
             float y = 210;
-            IEnumerable<ItemDamage> items = player != null ? player.Items.Values.AsEnumerable() : Enumerable.Empty<ItemDamage>();
+            IEnumerable<ItemDamage> items = player != null ? player.Items.Values : Enumerable.Empty<ItemDamage>();
             foreach (var item in items.OrderByDescending(i => i.Loss)) {
                 Fill(new Rect(16,y,w,54), Panel);
                 Text(new Rect(28,y+8,w-24,24), item.Name + " [" + item.Item + "] / -$" + item.Loss.ToString("N0"));
