@@ -23,7 +23,7 @@ namespace Host
             {
                 case "host": { var room = new Room(a.FirstOrDefault() ?? "Room"); PhotonNetwork.JoinRoom(room); var me = Spawn(room.AddPlayer("Host", true), "76561190000000001"); return "Hosting room " + room.Name + " as " + me.NickName + " [" + me.ActorNumber + "]"; }
                 case "client": { var room = new Room(a.FirstOrDefault() ?? "Room"); PhotonNetwork.JoinRoom(room); Spawn(room.AddPlayer("RoomHost"), "76561190000000002"); var me = Spawn(room.AddPlayer("You", true), "76561190000000003"); return "Joined room " + room.Name + " as " + me.NickName + " [" + me.ActorNumber + "]"; }
-                case "disconnect": PhotonNetwork.LeaveRoom(); Clear(); SceneManager.LoadScene("Main Menu"); return "Left the room";
+                case "disconnect": Reset(); SceneManager.LoadScene("Main Menu"); return "Left the room";
                 case "join": { var p = Spawn(Room().AddPlayer(a[0]), a[1]); return p.NickName + " joined as actor " + p.ActorNumber; }
                 case "leave": { var p = Player(a[0]); PhotonNetwork.Leave(p); return p.NickName + " left"; }
                 case "level": Load("Level - " + (a.FirstOrDefault() ?? "Arctic")); return "Loaded " + SceneManager.GetActiveScene().name;
@@ -34,8 +34,8 @@ namespace Host
                         go.AddComponent<ValuableObject>().dollarValueCurrent = float.Parse(a[1], CultureInfo.InvariantCulture); valuables[a[0]] = go; return a[0] + " placed, worth $" + a[1];
                     }
                 case "enemy": { var go = Keep(new GameObject("Enemy")); go.AddComponent<Enemy>(); go.transform.position = new Vector3(float.Parse(a[0], CultureInfo.InvariantCulture), a.Length > 1 ? float.Parse(a[1], CultureInfo.InvariantCulture) : 0, a.Length > 2 ? float.Parse(a[2], CultureInfo.InvariantCulture) : 0); return "Enemy at " + string.Join(" ", a); }
-                case "grab": Rpc(Valuable(a[1]).GetComponent<PhysGrabObject>(), "GrabPlayerAddRPC", View(a[0]), Master()); return a[0] + " grabs " + a[1];
-                case "drop": Rpc(Valuable(a[1]).GetComponent<PhysGrabObject>(), "GrabPlayerRemoveRPC", View(a[0]), Master()); return a[0] + " drops " + a[1];
+                case "grab": Rpc(Valuable(a[1]).GetComponent<PhysGrabObject>(), "GrabPlayerAddRPC", View(Player(a[0])), Master()); return a[0] + " grabs " + a[1];
+                case "drop": Rpc(Valuable(a[1]).GetComponent<PhysGrabObject>(), "GrabPlayerRemoveRPC", View(Player(a[0])), Master()); return a[0] + " drops " + a[1];
                 case "hit":
                     {
                         var go = Valuable(a[0]); var detector = go.GetComponent<PhysGrabObjectImpactDetector>(); int from = Array.FindIndex(a, w => w == "from");
@@ -52,14 +52,14 @@ namespace Host
         private static Player Player(string who) => PhotonNetwork.PlayerList.FirstOrDefault(p => string.Equals(p.NickName, who, StringComparison.OrdinalIgnoreCase) || p.ActorNumber.ToString() == who) ?? throw new ArgumentException("No player " + who + " in the room.");
         private static GameObject Valuable(string name) { GameObject go; return valuables.TryGetValue(name, out go) && go ? go : throw new ArgumentException("No valuable " + name + " in this scene."); }
         private static PhotonMessageInfo Master() => new PhotonMessageInfo(PhotonNetwork.MasterClient);
-        private static int View(string who) => Player(who).ActorNumber * 1000 + 1;
+        private static int View(Player player) => player.ActorNumber * 1000 + 1;
         private static GameObject Keep(GameObject go) { sceneObjects.Add(go); return go; }
         private static void Rpc(Component target, string method, params object[] args) => target.GetType().GetMethod(method).Invoke(target, args);
 
         /// <summary>A player's avatar: its view, as Photon owns it, and its grabber.</summary>
         private static Player Spawn(Player player, string steamId)
         {
-            var go = new GameObject("PlayerAvatar(Clone)"); var view = go.AddComponent<PhotonView>(); view.ViewID = player.ActorNumber * 1000 + 1; view.Owner = player;
+            var go = new GameObject("PlayerAvatar(Clone)"); var view = go.AddComponent<PhotonView>(); view.ViewID = View(player); view.Owner = player;
             var avatar = go.AddComponent<PlayerAvatar>(); avatar.steamID = steamId; avatar.playerName = player.NickName; avatar.photonView = view;
             go.AddComponent<PhysGrabber>().playerAvatar = avatar; return player;
         }
